@@ -1,0 +1,138 @@
+using System.Linq;
+using System.Text.Json;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using SAMPLauncher.Core;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+
+namespace SAMPLauncher;
+
+public partial class MainForm : Form
+{
+    /// <summary>
+    /// Results are shared through _cachedChanges for five minutes, and the cache is not tied to the
+    /// search text. Within that window, any search shows the last stored list without a request.
+    /// </summary>
+    private async Task LoadAppsessNamecURLChangesAsync(
+        FlowLayoutPanel results,
+        string search)
+    {
+        results.Controls.Clear();
+
+        results.Controls.Add(NoticeLabel("Loading..."));
+
+        // =====================
+        // GLOBAL CACHE CHECK
+        // =====================
+        if (_cachedChanges is not null &&
+            (DateTime.Now - _cacheTime).TotalMinutes < 5)
+        {
+            results.Controls.Clear();
+
+            foreach (var c in _cachedChanges)
+            {
+                results.Controls.Add(
+                    ChangeCard(
+                        $"{c.Player} changed {c.Type} from {c.Old} to {c.New}",
+                        c.Type,
+                        c.Time
+                    )
+                );
+            }
+
+            return;
+        }
+
+        var response =
+            await ServerAuth.GetNameURLChangesAsync(
+                _currentPlayer ?? "",
+                _sessionKey ?? "",
+                search.Trim()
+            );
+
+        results.Controls.Clear();
+
+        if (!response.Success)
+        {
+            results.Controls.Add(
+                NoticeLabel(
+                    response.Message ??
+                    "Unable to load launcher changes."
+                )
+            );
+
+            return;
+        }
+
+        // =====================
+        // FILTER ONLY NAME / URL
+        // =====================
+        _cachedChanges.Clear();
+
+        foreach (var c in response.Changes)
+        {
+            // Types are upper-cased before the check and stored that way, e.g. "name" is kept as
+            // "NAME". Null types become "" and are dropped.
+            var type = (c.Type ?? "").ToUpper();
+
+            if (type != "NAME" && type != "URL")
+                continue;
+
+            _cachedChanges.Add(
+                new PlayerChangeItem
+                {
+                    Player = c.Player,
+                    Type = type,
+                    Old = c.Old,
+                    New = c.New,
+                    Time = c.Time
+                }
+            );
+        }
+
+        // The timestamp is set even when nothing passes the filter, so an empty list is also
+        // cached for five minutes.
+        _cacheTime = DateTime.Now;
+
+        // =====================
+        // NO DATA
+        // =====================
+        if (_cachedChanges.Count == 0)
+        {
+            results.Controls.Add(
+                NoticeLabel(
+                    search.Trim() != ""
+                        ? "No matching changes."
+                        : "No changes."
+                )
+            );
+
+            return;
+        }
+
+        // =====================
+        // DISPLAY RESULTS
+        // =====================
+        foreach (var c in _cachedChanges)
+        {
+            results.Controls.Add(
+                ChangeCard(
+                    $"{c.Player} changed {c.Type} from {c.Old} to {c.New}",
+                    c.Type,
+                    c.Time
+                )
+            );
+        }
+    }
+    
+    private async Task ShowNameURLChangesPageAsync()
+    {
+        ResetAdminBottomActions();
+        body.Controls.Clear();
+        activeNavButton = null; // no nav button will show as active
+        
+        AddAdminPanelTopback(ShowLongPage, "Name & URL Changes");
+    }
+}
