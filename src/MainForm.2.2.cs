@@ -75,10 +75,9 @@ public partial class MainForm : Form
         results.Controls.Add(Row("Last Online", detail.LastOnline));
         results.Controls.Add(Row("GPCI", detail.Gpci));
 
-        // The panel switches to the player view only on success; on failure the results list with
-        // the error stays visible.
+        // The player bar is shown only on success, above the detail rows; on failure the results
+        // list shows the error.
         player.Visible = true;
-        results.Visible = false;
         playerTitle.Text = $"{detail.PlayerName}  •  ID {detail.Id}";
         switch_.Text = "< Search Again";
     }

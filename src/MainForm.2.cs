@@ -20,43 +20,12 @@ namespace SAMPLauncher
     public partial class MainForm : Form
     {
         /// <summary>
-        /// Builds the evidence tab for one player and stores that player as both the detail and
-        /// admin target, which later security requests rely on.
+        /// Builds the evidence tab for one player in the detail page's frame, which stores that
+        /// player as both the detail and admin target, which later security requests rely on.
         /// </summary>
         private void ShowPlayerEvidenceTab(PlayerDetailResponse d, string initialMode = "screenshots", string statusText = null)
         {
-            _selectedAdminTargetId = d.Id;
-            _currentDetailTargetId = d.Id;
-            SelectNav(_navAdmin);
-            _content.Controls.Clear();
-
-            // The launcher counts as online only when its flag is 1 and a heartbeat has been
-            // recorded; either alone shows "Not running".
-            bool launcherOnline = d.Launcher == 1 && !string.IsNullOrWhiteSpace(d.LastHeartbeat);
-
-            Label title = new Label { Text = d.PlayerName, ForeColor = Color.White, Font = new Font("Segoe UI", 14, FontStyle.Bold), AutoSize = true, Location = new Point(0, 0) };
-            Label sub = new Label
-            {
-                Text = $"Level {d.Level}  •  {(d.Connected == 1 ? "Online" : "Offline")}  •  Launcher: {(launcherOnline ? "Online" : "Not running")}",
-                ForeColor = launcherOnline ? TextSub : Color.FromArgb(255, 110, 110),
-                AutoSize = true,
-                Location = new Point(0, 30)
-            };
-
-            Button back = new Button { Text = "← Admin Panel", ForeColor = TextSub, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, AutoSize = true, Location = new Point(0, 560), Cursor = Cursors.Hand };
-            back.FlatAppearance.BorderSize = 0;
-            back.Click += delegate { RefreshAdminPlayers(); };
-
-            Button btnOverview = SmallTabButton("Overview", new Point(0, 68), false);
-            Button btnLauncher = SmallTabButton("Launcher", new Point(96, 68), false);
-            Button btnEvidence = SmallTabButton("Evidence", new Point(192, 68), true);
-            Button btnActions  = SmallTabButton("Actions", new Point(288, 68), false);
-            btnOverview.Click += delegate { ShowPlayerDetailTab("Overview", d); };
-            btnLauncher.Click += delegate { ShowPlayerDetailTab("Launcher", d); };
-            btnActions.Click  += delegate { ShowPlayerDetailTab("Actions", d); };
-
-            Panel evidencePanel = RoundedPanel(new Size(638, 420), new Point(0, 106), PanelBg);
-            _content.Controls.AddRange(new Control[] { title, sub, btnOverview, btnLauncher, btnEvidence, btnActions, evidencePanel, back });
+            Panel evidencePanel = PlayerDetailFrame(d, "Evidence");
 
             FlowLayoutPanel modeButtons = new FlowLayoutPanel
             {
@@ -67,7 +36,7 @@ namespace SAMPLauncher
                 WrapContents = false
             };
 
-            FlowLayoutPanel evBody = new FlowLayoutPanel
+            evBody = new FlowLayoutPanel
             {
                 Location = new Point(18, 58),
                 Size = new Size(595, 345),
@@ -237,7 +206,7 @@ namespace SAMPLauncher
                 // position, so a row with the fields reordered after the name still yields a hash.
                 // With no such field the hash is empty and the row is dropped below.
                 string sha = (parts.FirstOrDefault(x => x.StartsWith("SHA256:", StringComparison.OrdinalIgnoreCase)) ?? "")
-                    .Replace("SHA256:", "", StringComparison.OrdinalIgnoreCase)
+                    .Substring("SHA256:".Length)
                     .Trim();
 
                 // Path is the last field. In a row like "HIGH | a.asi | SHA256:ab12 | signed |

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
@@ -134,5 +135,22 @@ public partial class MainForm : Form
         activeNavButton = null; // no nav button will show as active
         
         AddAdminPanelTopback(ShowLongPage, "Name & URL Changes");
+
+        int y = 56;
+        TextBox search = AddInput("Player / name / URL", "", ref y);
+        Button find = BlueButton("Search", new Point(408, 56), new Size(92, 30));
+        FlowLayoutPanel results = new FlowLayoutPanel { Location = new Point(23, y + 8), Size = new Size(593, 420), BackColor = Color.Transparent, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
+        body.Controls.AddRange(new Control[] { find, results });
+
+        // A search asked for by the admin goes to the server, past the five-minute cache.
+        async Task Search()
+        {
+            _cacheTime = DateTime.MinValue;
+            await LoadAppsessNamecURLChangesAsync(results, search.Text);
+        }
+        find.Click += async (_, _) => await Search();
+        search.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await Search(); } };
+
+        await LoadAppsessNamecURLChangesAsync(results, "");
     }
 }

@@ -372,16 +372,18 @@ namespace SAMPLauncher
             panel.Controls.Add(sub);
 
             // Nav rows are stacked 43 pixels apart, which is the 38-pixel button plus a 5-pixel
-            // gap. With eight rows the last one starts at 72 + 7 × 43 = 373.
+            // gap. With ten rows the last one starts at 72 + 9 × 43 = 459.
             int y = 72;
             panel.Controls.Add(AdminNavRow("◉  About", "Overview", y, () => { ShowAdminHubLanding(); })); y += 43;
             panel.Controls.Add(AdminNavRow("◎  Search Player", "Lookup / investigate", y, async () => { ShowAdminSearchTab(); await LoadAdminPlayersAsync(); await LoadRecentSearchesAsync(); })); y += 43;
             panel.Controls.Add(AdminNavRow("⊘  Banned Players", "Active bans", y, async () => { await ShowBannedPlayersTabAsync(); })); y += 43;
             panel.Controls.Add(AdminNavRow("⚑  Flagged Players", "Watchlist", y, async () => { await ShowFlaggedPlayersTabAsync(); })); y += 43;
-            panel.Controls.Add(AdminNavRow("△  Risk Notifications", "Active risks", y, async () => { await ShowRiskNotificationsTabAsync(); })); y += 43;
+            panel.Controls.Add(_adminTabRisk = AdminNavRow("△  Risk Notifications", "Active risks", y, async () => { await ShowRiskNotificationsTabAsync(); })); y += 43;
             panel.Controls.Add(AdminNavRow("▣  Evidence", "Screenshots / scans", y, async () => { await ShowEvidenceCenterAsync("screenshots"); })); y += 43;
             panel.Controls.Add(AdminNavRow("▤  Reference Files", "Trusted hashes", y, async () => { await ShowReferenceFilesTabAsync(); })); y += 43;
-            panel.Controls.Add(AdminNavRow("☰  Admin Logs", "Audit trail", y, async () => { await ShowAdminLogsTabAsync(); }));
+            panel.Controls.Add(_adminTabLogs = AdminNavRow("☰  Admin Logs", "Audit trail", y, async () => { await ShowAdminLogsTabAsync(); })); y += 43;
+            panel.Controls.Add(AdminNavRow("▦  Moderation Hub", "Bans & player actions", y, () => { ShowLongPage(); })); y += 43;
+            panel.Controls.Add(AdminNavRow("✎  Name & URL Changes", "Launcher changes", y, async () => { await ShowNameURLChangesPageAsync(); }));
             return panel;
         }
 
@@ -402,9 +404,10 @@ namespace SAMPLauncher
             };
             b.FlatAppearance.BorderSize = 0;
             b.FlatAppearance.MouseOverBackColor = hover;
-            // An exception thrown by the async action escapes from this async void handler onto
-            // the UI thread.
-            b.Click += async (_, __) => await action();
+            // A player detail page replaces the admin shell, so the shell is rebuilt before the
+            // tool draws into it. An exception thrown by the async action escapes from this async
+            // void handler onto the UI thread.
+            b.Click += async (_, __) => { if (_adminTabBody?.Parent == null) EnsureAdminContentShell(); await action(); };
             return b;
         }
 

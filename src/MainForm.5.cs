@@ -146,18 +146,18 @@ public partial class MainForm : Form
         // button layout.
         int x = 22, y = 58;
         AddActionButton("Screenshot", () => LogAction("Screenshot/Discord Report (placeholder)"), ref x, ref y);
-        AddActionButton("Modules", () => LogAction("Modules (placeholder)"), ref x, ref y);
-        AddActionButton("Processes", () => LogAction("Processes (placeholder)"), ref x, ref y);
-        AddActionButton("GTA Folder", () => LogAction("GTA Folder (placeholder)"), ref x, ref y);
-        AddActionButton("Compare Files", () => LogAction("Compare Files (placeholder)"), ref x, ref y);
+        AddActionButton("Modules", () => _ = RequestSecurityCheckAsync("modules"), ref x, ref y);
+        AddActionButton("Processes", () => _ = RequestSecurityCheckAsync("processes"), ref x, ref y);
+        AddActionButton("GTA Folder", () => _ = RequestSecurityCheckAsync("gta_folder"), ref x, ref y);
+        AddActionButton("Compare Files", () => _ = ShowCompareFilesPickerAsync(d), ref x, ref y);
 
         // Shows only one of Unban or Ban, depending on the ban flag. The unban refresh callback
         // does nothing here.
         if (d.Banned > 0)
             AddActionButton("Unban", () => _ = ShowUnbanDialogAsync(new BannedPlayerItem { Id = d.Id, PlayerName = d.PlayerName }, () => Task.CompletedTask), ref x, ref y);
         else
-            AddActionButton("Ban", ShowBanPage, ref x, ref y);
+            AddActionButton("Ban", () => _ = ShowBanDialogAsync(d), ref x, ref y);
 
-        AddActionButton("Flag", () => LogAction("Flag (placeholder)"), ref x, ref y);
+        AddActionButton("Flag", () => _ = ShowFlagPlayerDialogAsync(d.Id, d.PlayerName), ref x, ref y);
     }
 }

@@ -139,63 +139,6 @@ public partial class MainForm : Form
     }
     
     /// <summary>
-    /// Fills the page straight from the list item already held, without a new request.
-    /// </summary>
-    private void ShowBannedPlayerDetailPage(BannedPlayerItem p)
-    {
-        ResetAdminBottomActions();
-        body.Controls.Clear();
-        activeNavButton = null;
-
-        // y is shared with AddRow below, which moves it down by one row per call.
-        int y = 18;
-        
-        void AddRow(string label, string value)
-        {
-            Panel row = new Panel
-            {
-                Location = new Point(23, y),
-                Size = new Size(593, 36),
-                BackColor = Color.FromArgb(52, 52, 55)
-            };
-            row.Controls.Add(new Label
-            {
-                Text = label,
-                ForeColor = TextSub,
-                Location = new Point(14, 10),
-                Size = new Size(160, 18),
-                Font = new Font("Segoe UI", 9f, FontStyle.Bold)
-            });
-            row.Controls.Add(new Label
-            {
-                Text = value,
-                ForeColor = Color.White,
-                Location = new Point(180, 10),
-                Size = new Size(395, 18)
-            });
-            body.Controls.Add(row);
-            // Each row is 36 px tall with an 8 px gap, so rows start every 44 px, e.g. the 13th
-            // row starts at 18 + 12 * 44 = 546.
-            y += 44;
-        }
-        
-        AddRow("Character ID",    p.CharacterId.ToString());
-        AddRow("Name",            p.PlayerName);
-        AddRow("Level",           p.Level.ToString());
-        AddRow("Admin Power",     p.Power.ToString());
-        AddRow("Helper",          p.Helper.ToString());
-        AddRow("Faction",         p.FactionName);
-        AddRow("Premium",         p.Premium.ToString());
-        AddRow("Discord ID",      p.DiscordId);
-        AddRow("Email",           p.Email);
-        AddRow("Ban Reason",      p.BanReason);
-        AddRow("Banned By",       p.WhoBannedMe);
-        AddRow("When Banned",     p.WhenBanned);
-        AddRow("Computer ID",     p.ComputerId);
-    }
-    
-    
-    /// <summary>
     /// Builds the search part of the ban form; the result panel below reflects only the most recent
     /// search.
     /// </summary>
@@ -261,10 +204,22 @@ public partial class MainForm : Form
             txtName.Text = selectedPlayer.PlayerName;
         }
 
+        // The active bans below follow the name typed above.
+        FlowLayoutPanel bannedList = new FlowLayoutPanel { Location = new Point(23, y + 104), Size = new Size(593, 300), BackColor = Color.Transparent, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
+
         btnSearch.Click += async (_, _) =>
         {
             await SearchAsync();
+            await LoadBannedPlayersAsync(bannedList, txtName);
         };
+
+        // A custom reason takes the place of the chosen one.
+        Button btnBan = BlueButton("Ban", new Point(408, y - 36), new Size(92, 30));
+        btnBan.Click += async (_, _) => await ShowBanConfirmDialogAsync(selectedPlayer, txtName.Text.Trim(),
+            string.IsNullOrWhiteSpace(txtCustom.Text) ? cmbReason.SelectedItem?.ToString() ?? "" : txtCustom.Text.Trim(),
+            cmbReason, txtCustom, txtName, lblResult);
+
+        body.Controls.AddRange(new Control[] { btnSearch, btnBan, bannedList });
         
         // Press Enter in Player name = Search
         txtName.KeyDown += async (sender, e) =>
@@ -275,8 +230,11 @@ public partial class MainForm : Form
                 // would otherwise beep.
                 e.SuppressKeyPress = true;
                 await SearchAsync();
+                await LoadBannedPlayersAsync(bannedList, txtName);
             }
         };
+
+        await LoadBannedPlayersAsync(bannedList, txtName);
     }
     
  
@@ -416,68 +374,9 @@ public partial class MainForm : Form
         }
     }
 
-    /// <summary>
-    /// Builds one fixed 560 × 54 row; long names, reasons and admin names are cut with an ellipsis
-    /// rather than wrapped.
-    /// </summary>
-    private Panel RecentUnbanRow(RecentUnbanItem item)
-    {
-        Panel row = new Panel
-        {
-            Size = new Size(560, 54),
-            BackColor = Color.FromArgb(42, 44, 46),
-            Margin = new Padding(0, 0, 0, 7)
-        };
-
-        Label name = new Label
-        {
-            Text = item.PlayerName,
-            ForeColor = Color.Orange,
-            Font = new Font("Segoe UI", 9.5f, FontStyle.Bold),
-            Location = new Point(10, 7),
-            Size = new Size(180, 18),
-            AutoEllipsis = true
-        };
-
-        Label reason = new Label
-        {
-            Text = $"Reason: {item.BanReason}",
-            ForeColor = Color.White,
-            Font = new Font("Segoe UI", 8.8f),
-            Location = new Point(10, 28),
-            Size = new Size(230, 18),
-            AutoEllipsis = true
-        };
-
-        Label by = new Label
-        {
-            Text = $"By: {item.WhoUnbannedMe}",
-            ForeColor = TextSub,
-            Font = new Font("Segoe UI", 8.8f),
-            Location = new Point(250, 7),
-            Size = new Size(120, 18),
-            AutoEllipsis = true
-        };
-
-        Label when = new Label
-        {
-            Text = item.WhenUnbanned,
-            ForeColor = TextSub,
-            Font = new Font("Segoe UI", 8.8f),
-            Location = new Point(390, 7),
-            Size = new Size(155, 18),
-            TextAlign = ContentAlignment.MiddleRight
-        };
-
-        row.Controls.AddRange(new Control[] { name, reason, by, when });
-        return row;
-    }
-    
-   
-
     // ==================== ADMIN HUB ====================
 
-    private void ShowAdminHubLanding()
+    private void ShowLongPage()
     {
         ResetAdminBottomActions();
         body.Controls.Clear();
@@ -818,6 +717,32 @@ public partial class MainForm : Form
             AutoScroll = true
         };
 
-        body.Controls.Add(list);
+        // The online players are the targets; choosing one loads its detail here.
+        Label heading = Lbl("Current Player Actions", new Point(23, 14), new Size(400, 26), 12f, FontStyle.Bold);
+        Panel player = new Panel { Location = new Point(23, 44), Size = new Size(593, 32), Visible = false };
+        Label playerTitle = Lbl("", new Point(0, 6), new Size(440, 22), 10f, FontStyle.Bold);
+        Button switch_ = BlueButton("< Search Again", new Point(463, 0), new Size(130, 30));
+        player.Controls.AddRange(new Control[] { playerTitle, switch_ });
+        body.Controls.AddRange(new Control[] { heading, player, list });
+
+        if (_lastOnlinePlayers.Count == 0)
+            await LoadAdminPlayersAsync();
+
+        void ShowTargets()
+        {
+            player.Visible = false;
+            list.Controls.Clear();
+            foreach (PlayerSearchItem p in _lastOnlinePlayers)
+            {
+                Button target = BlueButton($"{p.PlayerName}  •  ID {p.Id}", Point.Empty, new Size(565, 34));
+                target.Click += async (_, _) => await LoadPlayerDetailAsync(p.PlayerName, list, player, playerTitle, switch_);
+                list.Controls.Add(target);
+            }
+            if (list.Controls.Count == 0)
+                list.Controls.Add(NoticeLabel("No online players."));
+        }
+
+        switch_.Click += (_, _) => ShowTargets();
+        ShowTargets();
     }
 }

@@ -30,7 +30,8 @@ namespace SAMPLauncher
             Label subtitle = new Label { Text = "Choose an admin tool from the sidebar.", ForeColor = TextSub, AutoSize = true, Location = new Point(0, 28) };
             // Admin tools replace only the children of this panel, so the title and subtitle above
             // stay in place while switching tools.
-            _adminTabBody = new Panel { Location = new Point(0, 65), Size = new Size(638, 535), BackColor = Color.Transparent };
+            _adminTabBody = new Panel { Location = new Point(0, 65), Size = new Size(638, 535), BackColor = Color.Transparent, AutoScroll = true };
+            body = _adminTabBody;
 
             _content.Controls.AddRange(new Control[] { title, subtitle, _adminTabBody });
         }
@@ -65,6 +66,7 @@ namespace SAMPLauncher
             _btnLaunch.Click += BtnLaunch_Click;
 
             playCard.Controls.AddRange(new Control[] { playTitle, playSub, _btnLaunch });
+            AddGameCardControls(playCard);
             _content.Controls.AddRange(new Control[] { statusCard, playCard });
         }
 
@@ -255,7 +257,7 @@ namespace SAMPLauncher
 
             Button back = new Button { Text = "← Back to Banned Players", ForeColor = TextSub, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, AutoSize = true, Location = new Point(22, 438), Cursor = Cursors.Hand };
             back.FlatAppearance.BorderSize = 0;
-            back.Click += async (s, e) => await LoadBannedPlayersAsync();
+            back.Click += async (s, e) => await ShowBannedPlayersTabAsync();
 
             Panel info = RoundedPanel(new Size(590, 270), new Point(24, 92), PanelBg2);
             int y = 18;
@@ -269,12 +271,12 @@ namespace SAMPLauncher
             info.Height = Math.Max(210, y + 20);
 
             Button unban = BlueButton("Unban Player", new Point(24, 382), new Size(150, 34));
-            // Passing LoadBannedPlayersAsync as the callback returns the admin to the banned list
+            // Passing ShowBannedPlayersTabAsync as the callback returns the admin to the banned list
             // after a successful unban.
-            unban.Click += async (s, e) => await ShowUnbanDialogAsync(p, LoadBannedPlayersAsync);
+            unban.Click += async (s, e) => await ShowUnbanDialogAsync(p, ShowBannedPlayersTabAsync);
 
             Button profile = BlueButton("Open Player Profile", new Point(184, 382), new Size(170, 34));
-            profile.Click += async (s, e) => await ShowPlayerDetailPage(p.TargetId);
+            profile.Click += async (s, e) => await ShowPlayerDetailPage(p.Id);
 
             card.Controls.AddRange(new Control[] { title, banned, info, unban, profile, back });
             _adminTabBody.Controls.Add(card);

@@ -17,7 +17,7 @@ namespace SAMPLauncher
         /// This shows a modal text prompt over this form. It returns the trimmed input on Confirm,
         /// and an empty string on Cancel or when the window is closed.
         /// </summary>
-        private string PromptText(string title, string label)
+        private string PromptText(string title, string label, string value = "")
         {
             using var f = new Form();
             f.Text = title;
@@ -29,7 +29,7 @@ namespace SAMPLauncher
             f.BackColor = PanelBg;
 
             var lbl = new Label { Text = label, ForeColor = Color.White, AutoSize = true, Location = new Point(18, 18) };
-            var txt = new TextBox { Location = new Point(18, 45), Size = new Size(365, 58), Multiline = true, BackColor = Color.FromArgb(20, 22, 24), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+            var txt = new TextBox { Text = value, Location = new Point(18, 45), Size = new Size(365, 58), Multiline = true, BackColor = Color.FromArgb(20, 22, 24), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(195, 120), Size = new Size(85, 30), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(55, 57, 60), ForeColor = Color.White };
             var ok = new Button { Text = "Confirm", DialogResult = DialogResult.OK, Location = new Point(298, 120), Size = new Size(85, 30), FlatStyle = FlatStyle.Flat, BackColor = Blue, ForeColor = Color.White };
             cancel.FlatAppearance.BorderSize = 0; ok.FlatAppearance.BorderSize = 0;
@@ -106,7 +106,7 @@ namespace SAMPLauncher
             // visible at a time.
             _adminTabBody.Controls.Clear();
 
-            var back = new Button { Text = "â†\u0090 Admin Hub", ForeColor = TextSub, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, AutoSize = true, Location = new Point(0, 0), Cursor = Cursors.Hand };
+            var back = new Button { Text = "← Admin Hub", ForeColor = TextSub, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, AutoSize = true, Location = new Point(0, 0), Cursor = Cursors.Hand };
             back.FlatAppearance.BorderSize = 0;
             back.Click += (_, _) => ShowAdminHubLanding();
 
@@ -133,6 +133,8 @@ namespace SAMPLauncher
 
             _btnBannedSearch = BlueButton("Search", new Point(384, 53), new Size(100, 32));
             var refresh = BlueButton("Refresh", new Point(492, 53), new Size(95, 32));
+            var recentUnbans = BlueButton("Recent Unbans", new Point(460, 14), new Size(127, 30));
+            recentUnbans.Click += async (_, _) => await ShowRecentUnbansTabAsync();
 
             var listTitle = new Label
             {
@@ -153,7 +155,7 @@ namespace SAMPLauncher
                 AutoScroll = true
             };
 
-            card.Controls.AddRange(new Control[] { title, search, _btnBannedSearch!, refresh, listTitle, list });
+            card.Controls.AddRange(new Control[] { title, recentUnbans, search, _btnBannedSearch!, refresh, listTitle, list });
             _adminTabBody.Controls.AddRange(new Control[] { back, card });
 
             // LoadBans captures this tab's search box and list. Search, Refresh, Enter and a
@@ -204,7 +206,7 @@ namespace SAMPLauncher
 
                     var name = new Label
                     {
-                        Text = item.TargetName,
+                        Text = item.PlayerName,
                         ForeColor = Color.Salmon,
                         Font = new Font("Segoe UI", 9.2f, FontStyle.Bold),
                         Location = new Point(12, 7),
@@ -214,7 +216,7 @@ namespace SAMPLauncher
 
                     var date = new Label
                     {
-                        Text = item.CreatedAt,
+                        Text = item.WhenBanned,
                         ForeColor = TextSub,
                         Font = new Font("Segoe UI", 8.2f),
                         Location = new Point(375, 7),
@@ -224,7 +226,7 @@ namespace SAMPLauncher
 
                     var reason = new Label
                     {
-                        Text = $"Banned by {item.AdminName}",
+                        Text = $"Banned by {item.WhoBannedMe}",
                         ForeColor = Color.White,
                         Location = new Point(12, 30),
                         Size = new Size(350, 18),
@@ -243,7 +245,7 @@ namespace SAMPLauncher
                         // clicks cannot send duplicate unbans. It is re-enabled before the outcome
                         // is shown.
                         unban.Enabled = false;
-                        var done = await ServerAuth.UnbanPlayerAsync(_currentPlayer ?? "", _sessionKey ?? "", item.TargetName, reason);
+                        var done = await ServerAuth.UnbanPlayerAsync(_currentPlayer ?? "", _sessionKey ?? "", item.PlayerName, reason);
                         unban.Enabled = true;
                         if (!done.Success)
                         {
@@ -279,13 +281,13 @@ namespace SAMPLauncher
 
         /// <summary>
         /// This builds the recent-unbans tab. The actual list fill is left to
-        /// RefreshRecentUnbansInOpenTab, which runs once on open and again on each Refresh.
+        /// LoadRecentUnbansAsync, which runs once on open and again on each Refresh.
         /// </summary>
         private async Task ShowRecentUnbansTabAsync()
         {
             if (_adminTabBody == null) return;
             _adminTabBody.Controls.Clear();
-            var back = new Button { Text = "â†\u0090 Admin Hub", ForeColor = TextSub, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, AutoSize = true, Location = new Point(0,0), Cursor = Cursors.Hand };
+            var back = new Button { Text = "← Admin Hub", ForeColor = TextSub, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, AutoSize = true, Location = new Point(0,0), Cursor = Cursors.Hand };
             back.FlatAppearance.BorderSize = 0; back.Click += (_, _) => ShowAdminHubLanding();
             var card = RoundedPanel(new Size(638, 485), new Point(0, 32), PanelBg);
             var title = new Label { Text = "Recent Unbans", ForeColor = Color.White, Font = new Font("Segoe UI", 13f, FontStyle.Bold), AutoSize = true, Location = new Point(24, 18) };
@@ -294,8 +296,8 @@ namespace SAMPLauncher
             var list = new FlowLayoutPanel { Location = new Point(24, 84), Size = new Size(590, 380), BackColor = Color.Transparent, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
             card.Controls.AddRange(new Control[] { title, mini, refresh, list });
             _adminTabBody.Controls.AddRange(new Control[] { back, card });
-            refresh.Click += async (_, _) => await RefreshRecentUnbansInOpenTab();
-            await RefreshRecentUnbansInOpenTab();
+            refresh.Click += async (_, _) => await LoadRecentUnbansAsync(list);
+            await LoadRecentUnbansAsync(list);
         }
 
         /// <summary>
@@ -310,7 +312,7 @@ namespace SAMPLauncher
 
             var back = new Button
             {
-                Text = "â†\u0090 Admin Hub",
+                Text = "← Admin Hub",
                 ForeColor = TextSub,
                 BackColor = Color.Transparent,
                 FlatStyle = FlatStyle.Flat,
@@ -547,7 +549,7 @@ namespace SAMPLauncher
 
                 var name = new Label
                 {
-                    Text = "ðŸ•’  " + item.TargetName,
+                    Text = "🕒  " + item.TargetName,
                     ForeColor = Color.White,
                     Font = new Font("Segoe UI", 9.5f, FontStyle.Bold),
                     Location = new Point(12, 7),
@@ -569,7 +571,7 @@ namespace SAMPLauncher
 
                 var meta = new Label
                 {
-                    Text = "   by " + adminDisplayName + " â€¢ " + FormatRelativeTime(item.CreatedAt),
+                    Text = "   by " + adminDisplayName + " • " + FormatRelativeTime(item.CreatedAt),
                     ForeColor = TextSub,
                     Font = new Font("Segoe UI", 8.5f),
                     Location = new Point(12, 28),

@@ -1420,13 +1420,13 @@ namespace SAMPLauncher.Core
 
             foreach (string dir in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories))
             {
-                string rel = Path.GetRelativePath(sourceDir, dir);
+                string rel = dir.Substring(sourceDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 Directory.CreateDirectory(Path.Combine(targetDir, rel));
             }
 
             foreach (string file in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
             {
-                string rel = Path.GetRelativePath(sourceDir, file);
+                string rel = file.Substring(sourceDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 string target = Path.Combine(targetDir, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(target) ?? targetDir);
                 File.Copy(file, target, overwrite: true);

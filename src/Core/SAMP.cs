@@ -7,10 +7,8 @@ using Microsoft.Win32;
 
 namespace SAMPLauncher.Core
 {
-    public class AuthResponse
+    public class AuthResponse : BasicResponse
     {
-        public bool Success { get; set; }
-        public string Message { get; set; }
         public string SessionKey { get; set; }
         public string PlayerName { get; set; }
         public int Power { get; set; }
