@@ -215,9 +215,13 @@ public partial class MainForm : Form
 
         // A custom reason takes the place of the chosen one.
         Button btnBan = BlueButton("Ban", new Point(408, y - 36), new Size(92, 30));
-        btnBan.Click += async (_, _) => await ShowBanConfirmDialogAsync(selectedPlayer, txtName.Text.Trim(),
-            string.IsNullOrWhiteSpace(txtCustom.Text) ? cmbReason.SelectedItem?.ToString() ?? "" : txtCustom.Text.Trim(),
-            cmbReason, txtCustom, txtName, lblResult);
+        btnBan.Click += async (_, _) =>
+        {
+            await ShowBanConfirmDialogAsync(selectedPlayer, txtName.Text.Trim(),
+                string.IsNullOrWhiteSpace(txtCustom.Text) ? cmbReason.SelectedItem?.ToString() ?? "" : txtCustom.Text.Trim(),
+                cmbReason, txtCustom, txtName, lblResult);
+            await LoadBannedPlayersAsync(bannedList, txtName);
+        };
 
         body.Controls.AddRange(new Control[] { btnSearch, btnBan, bannedList });
         
