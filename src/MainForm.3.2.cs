@@ -142,11 +142,13 @@ public partial class MainForm : Form
         FlowLayoutPanel results = new FlowLayoutPanel { Location = new Point(23, y + 8), Size = new Size(593, 420), BackColor = Color.Transparent, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
         body.Controls.AddRange(new Control[] { find, results });
 
-        // A search asked for by the admin goes to the server, past the five-minute cache.
+        // A search asked for by the admin goes to the server, past the five-minute cache, and a
+        // narrowed list is not kept in place of the full one.
         async Task Search()
         {
             _cacheTime = DateTime.MinValue;
             await LoadAppsessNamecURLChangesAsync(results, search.Text);
+            if (search.Text.Trim() != "") _cacheTime = DateTime.MinValue;
         }
         find.Click += async (_, _) => await Search();
         search.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await Search(); } };

@@ -85,7 +85,7 @@ namespace ApiStub
         }
 
         public static string DefaultDataFile =>
-            Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location) ?? ".", "data.json");
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
 
         public string DataFilePath { get; }
         public string AssetFolder { get; }
