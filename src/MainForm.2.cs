@@ -20,7 +20,7 @@ namespace SAMPLauncher
     public partial class MainForm : Form
     {
         /// <summary>
-        /// Builds the evidence tab for one player in the detail page's frame, which stores that
+        /// Builds the evidence tab for one player in the detail page's frame. The frame stores that
         /// player as both the detail and admin target, which later security requests rely on.
         /// </summary>
         private void ShowPlayerEvidenceTab(PlayerDetailResponse d, string initialMode = "screenshots", string statusText = null)
