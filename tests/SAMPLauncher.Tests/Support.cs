@@ -120,10 +120,12 @@ public sealed class Ui
     private static readonly Lazy<SynchronizationContext> Loop = new Lazy<SynchronizationContext>(() =>
     {
         SynchronizationContext context = null;
+        Exception failed = null;
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            context = new WindowsFormsSynchronizationContext();
+            try { context = new WindowsFormsSynchronizationContext(); }
+            catch (Exception e) { failed = e; ready.Set(); return; }
             SynchronizationContext.SetSynchronizationContext(context);
             Application.ThreadException += (_, e) => _current?.Fail(e.Exception);
             var answerer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -134,8 +136,8 @@ public sealed class Ui
         }) { IsBackground = true, Name = "UI" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!ready.Wait(TimeSpan.FromSeconds(60)))
-            throw new TimeoutException("The UI thread did not start (is there an X display?)");
+        if (!ready.Wait(TimeSpan.FromSeconds(60)) || failed != null)
+            throw new InvalidOperationException("The UI thread did not start (is there an X display?)", failed);
         return context;
     });
 
