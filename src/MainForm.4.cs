@@ -680,8 +680,10 @@ namespace SAMPLauncher
                         await reload();
                 };
 
+                // A deleted reference leaves this page's list too, since the reload only refills
+                // the overview.
                 foreach (var rf in filtered)
-                    listPanel.Controls.Add(ReferenceTableRow(rf, afterDeleteReload));
+                    listPanel.Controls.Add(ReferenceTableRow(rf, async () => { items?.Remove(rf); ApplyFilter(); await afterDeleteReload(); }));
 
                 // One control means only the header was added, so no row matched the filter.
                 if (listPanel.Controls.Count == 1)

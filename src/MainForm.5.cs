@@ -149,12 +149,11 @@ public partial class MainForm : Form
         AddActionButton("Modules", () => _ = RequestSecurityCheckAsync("modules"), ref x, ref y);
         AddActionButton("Processes", () => _ = RequestSecurityCheckAsync("processes"), ref x, ref y);
         AddActionButton("GTA Folder", () => _ = RequestSecurityCheckAsync("gta_folder"), ref x, ref y);
-        AddActionButton("Compare Files", () => _ = ShowCompareFilesPickerAsync(d), ref x, ref y);
+        AddActionButton("Compare Files", () => _ = RequestSecurityCheckAsync("compare_files"), ref x, ref y);
 
-        // Shows only one of Unban or Ban, depending on the ban flag. The unban refresh callback
-        // does nothing here.
+        // Shows only one of Unban or Ban, depending on the ban flag.
         if (d.Banned > 0)
-            AddActionButton("Unban", () => _ = ShowUnbanDialogAsync(new BannedPlayerItem { Id = d.Id, PlayerName = d.PlayerName }, () => Task.CompletedTask), ref x, ref y);
+            AddActionButton("Unban", () => _ = ShowUnbanDialogAsync(new BannedPlayerItem { Id = d.Id, PlayerName = d.PlayerName }, ReloadCurrentPlayerDetailAsync), ref x, ref y);
         else
             AddActionButton("Ban", () => _ = ShowBanDialogAsync(d), ref x, ref y);
 

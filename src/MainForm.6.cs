@@ -288,7 +288,7 @@ public partial class MainForm : Form
             backIconHost.Location = new Point(left, top);
             btnBack.Controls.Add(backIconHost);
         }
-        btnBack.Click += (_, _) => ShowAdminHubLanding();
+        btnBack.Click += (_, _) => ShowLongPage();
 
         ActionButton btnRecentUnbans = new ActionButton
         {
@@ -649,7 +649,7 @@ public partial class MainForm : Form
             BackColor = Color.FromArgb(34, 36, 39)
         };
         var backBtn = BlueButton("Back", new Point(10, 4), new Size(70, 32));
-        backBtn.Click += (_, _) => ShowAdminHubLanding();
+        backBtn.Click += (_, _) => ShowLongPage();
 
         var filterCombo = new ComboBox
         {
@@ -722,12 +722,12 @@ public partial class MainForm : Form
         };
 
         // The online players are the targets; choosing one loads its detail here.
-        Label heading = Lbl("Current Player Actions", new Point(23, 14), new Size(400, 26), 12f, FontStyle.Bold);
-        Panel player = new Panel { Location = new Point(23, 44), Size = new Size(593, 32), Visible = false };
+        AddAdminPanelTopback(ShowLongPage, "Current Player Actions");
+        Panel player = new Panel { Location = new Point(23, 48), Size = new Size(593, 32), Visible = false };
         Label playerTitle = Lbl("", new Point(0, 6), new Size(440, 22), 10f, FontStyle.Bold);
         Button switch_ = BlueButton("< Search Again", new Point(463, 0), new Size(130, 30));
         player.Controls.AddRange(new Control[] { playerTitle, switch_ });
-        body.Controls.AddRange(new Control[] { heading, player, list });
+        body.Controls.AddRange(new Control[] { player, list });
 
         if (_lastOnlinePlayers.Count == 0)
             await LoadAdminPlayersAsync();

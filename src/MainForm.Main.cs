@@ -53,7 +53,8 @@ namespace SAMPLauncher
             _navAdmin.Visible = false;
             _navGame.Click += (_, _) => { SetAdminSubMenuVisible(false); ShowGamePage(); };
             _navPlayers.Click += async (_, _) => { SetAdminSubMenuVisible(false); ShowPlayersPage("all"); await LoadPlayersAsync(); };
-            _navAdmin.Click += async (_, _) => { ShowAdminPage(); await RefreshAdminHubBadgesAsync(); };
+            // The badges are asked for first: the About page's Recent Activity reads the logs, which marks them read.
+            _navAdmin.Click += async (_, _) => { SetAdminSubMenuVisible(true); await RefreshAdminHubBadgesAsync(); ShowAdminPage(); };
             _sidebar.Controls.AddRange(new Control[] { _navGame, _navPlayers, _navAdmin });
 
             _content = new Panel { Location = new Point(236, 24), Size = new Size(660, 640), BackColor = Color.Transparent };
@@ -265,7 +266,7 @@ namespace SAMPLauncher
                 return;
             }
 
-            _playersSubtitle.Text = result.Players.Count == 0 ? "No players to show." : $"{result.Players.Count} player(s) online";
+            _playersSubtitle.Text = result.Players.Count == 0 ? "No players to show." : _playersMode == "friends" ? $"{result.Players.Count} friend(s)" : $"{result.Players.Count} player(s) online";
             foreach (PlayerSearchItem p in result.Players)
             {
                 Panel card = RoundedPanel(new Size(200, 58), Point.Empty, PanelBg);

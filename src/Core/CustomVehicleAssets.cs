@@ -376,6 +376,9 @@ namespace SAMPLauncher.Core
                     if (!Directory.Exists(installPath) && Directory.Exists(legacyInstallPath))
                         Directory.Move(legacyInstallPath, installPath);
 
+                    // The disabled ASI is renamed back before the bundled copy is installed, so
+                    // no stale ".disabled" copy is left beside the fresh one.
+                    SetAsiEnabledState(gamePath, true);
                     TryInstallClientFiles(gamePath);
                 }
                 else

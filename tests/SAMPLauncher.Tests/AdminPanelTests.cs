@@ -60,6 +60,13 @@ public class AdminPanelTests : StubTest
             Assert.Superset(new HashSet<string> { "Screenshot", "Modules", "Processes", "GTA Folder", "Compare Files", "Ban", "Flag" },
                 new HashSet<string>(body.Controls.OfType<Button>().Select(b => b.Text)));
 
+            // Compare Files asks the player's launcher for a comparison, which Evidence › Compare lists.
+            ButtonIn(body, "Compare Files").PerformClick();
+            await Ui.Until(() => ui.Dialogs.Any(d => d.StartsWith("Security Request")), "the request's message");
+            await ui.Invoke("CheckAndUploadSecurityRequestAsync");
+            var history = await ServerAuth.GetSecurityHistoryAsync("Admin_Test", ui.Get<string>("_sessionKey"), 1);
+            Assert.Equal("compare_files", Assert.Single(history.Compare).CheckType);
+
             // Banned_Guy has a module scan result in the seed data.
             await ui.Invoke("ShowPlayerDetailPage", 3);
             var banned = ui.Get<PlayerDetailResponse>("_adminSelectedPlayer");
@@ -80,10 +87,14 @@ public class AdminPanelTests : StubTest
     {
         Ui.Run(async ui =>
         {
-            await ui.LoginAdminAndOpenPanel();
+            await ui.Login("Admin_Test", "admin123");
             string key = ui.Get<string>("_sessionKey");
             Assert.True((await ServerAuth.FlagPlayerAsync("Admin_Test", key, 4, "Watch him", false)).Success);
             Assert.True((await ServerAuth.BanPlayerAsync("Admin_Test", key, 2, "Cheating")).Success);
+
+            // The badge counts the two entries before the About page's Recent Activity reads them.
+            await ui.OpenAdminPanel();
+            Assert.Equal("Admin Logs (2 new)", ui.Get<Button>("_adminTabLogs").Text);
             var list = new FlowLayoutPanel();
             var filterBar = new FlowLayoutPanel();
 
@@ -202,6 +213,63 @@ public class AdminPanelTests : StubTest
             targets[1].PerformClick();
             await Ui.UntilText(() => body, "john@example.test");
             Assert.Contains("Civilian", Ui.Text(body));
+        });
+    }
+
+    [Fact]
+    public void Unban_from_the_actions_tab_reloads_the_page_as_not_banned()
+    {
+        Ui.Run(async ui =>
+        {
+            await ui.LoginAdminAndOpenPanel();
+            await ui.Invoke("ShowPlayerDetailPage", 3);
+            await ui.Invoke("ShowPlayerDetailTab", "Actions", ui.Get<PlayerDetailResponse>("_adminSelectedPlayer"));
+            ui.Answers = new[] { "Unban", "OK" };
+            ui.Typed = "Appeal accepted";
+
+            ButtonIn(ui.Get<Panel>("body"), "Unban").PerformClick();
+            await Ui.Until(() => ui.Get<PlayerDetailResponse>("_adminSelectedPlayer").Banned == 0, "the page to reload", () => string.Join(" / ", ui.Dialogs));
+            Assert.DoesNotContain("BANNED", Ui.Text(ui.Get<Panel>("_content")));
+        });
+    }
+
+    [Fact]
+    public void Deleting_a_reference_removes_it_from_the_category_page()
+    {
+        Ui.Run(async ui =>
+        {
+            await ui.LoginAdminAndOpenPanel();
+            Assert.True((await ServerAuth.AddReferenceFileAsync("Admin_Test", ui.Get<string>("_sessionKey"), "Test ref", "test.asi", new string('a', 64), 12, "")).Success);
+            await ui.Invoke("ShowReferenceFilesTabAsync");
+            Panel body = ui.Get<Panel>("_adminTabBody");
+            Control card = Ui.Controls(body).Single(c => c is Panel && c.Controls.Cast<Control>().Any(x => x.Text == ".ASI Files"));
+            ButtonIn(card, "View").PerformClick();
+            await Ui.UntilText(() => body, "test.asi");
+
+            ui.Answers = new[] { "Yes", "OK" };
+            ButtonIn(Ui.Controls(body).Single(c => c is Panel && c.Controls.Cast<Control>().Any(x => x.Text == "test.asi")), "Delete").PerformClick();
+            await Ui.Until(() => ui.Dialogs.Any(d => d.StartsWith("Reference Files")), "the delete's message");
+            await Ui.Until(() => !Ui.Text(body).Contains("test.asi"), "test.asi to leave the page", () => Ui.Text(body));
+            Assert.Contains("cleo.asi", Ui.Text(body));
+        });
+    }
+
+    [Fact]
+    public void Moderation_hub_pages_go_back_to_the_hub()
+    {
+        Ui.Run(async ui =>
+        {
+            await ui.LoginAdminAndOpenPanel();
+            Panel body = ui.Get<Panel>("_adminTabBody");
+            Button Find(string text) => Ui.Controls(body).OfType<Button>().SingleOrDefault(b => b.Text.EndsWith(text));
+            await ui.Invoke("ShowLongPage");
+            foreach (string tile in new[] { "Recent Unbans", "Admin Logs", "Current Player Actions" })
+            {
+                Find(tile).PerformClick();
+                await Ui.Until(() => Find("Back") != null, tile + "'s Back button");
+                Find("Back").PerformClick();
+                await Ui.UntilText(() => body, "Select ban or player action to continue.");
+            }
         });
     }
 }

@@ -118,13 +118,15 @@ public class UpdateGuardTests : StubTest
 public class CustomVehicleTests : StubTest
 {
     [Fact]
-    public async Task Download_fetches_the_manifest_files_and_runtime_map_and_the_toggle_renames_the_folder()
+    public async Task Download_enables_custom_vehicles_the_toggle_turns_them_off_and_on_and_launch_refreshes_the_map()
     {
         using var gta = new GtaFolder().Save();
 
         CustomVehicleLocalStatus status = await CustomVehicleAssets.DownloadOrUpdateAsync();
 
         Assert.True(status.Success, status.Message);
+        Assert.True(status.Enabled && status.Ready, status.Message);
+        Assert.Equal("Custom Vehicles are enabled and ready.", CustomVehicleAssets.GetQuickLocalStatus().Message);
         string vehicles = gta.In(Path.Combine("modloader", "vehicles"));
         foreach (string asset in Directory.GetFiles(Server.AssetFolder))
         {
@@ -140,10 +142,23 @@ public class CustomVehicleTests : StubTest
         CustomVehicleAssets.ApplyEnabledState(false);
         Assert.False(Directory.Exists(vehicles));
         Assert.True(Directory.Exists(vehicles + ".disabled"));
+        Assert.False(CustomVehicleAssets.GetQuickLocalStatus().Enabled);
 
         CustomVehicleAssets.ApplyEnabledState(true);
         Assert.True(Directory.Exists(vehicles));
         Assert.False(Directory.Exists(vehicles + ".disabled"));
+        Assert.Equal("Custom Vehicles are enabled and ready.", CustomVehicleAssets.GetQuickLocalStatus().Message);
+        Assert.Equal(new[] { "elvoro.asi" }, Directory.GetFiles(gta.Path, "elvoro.asi*").Select(Path.GetFileName));
+
+        // While enabled, Launch Game fetches the runtime map again before starting samp.exe.
+        File.Delete(gta.In("ELVOROVehicleRuntimeMap.json"));
+        Ui.Run(async ui =>
+        {
+            await ui.Login("John_Doe", "john123");
+            ui.Get<Button>("_btnLaunch").PerformClick();
+            await Ui.Until(() => File.Exists(gta.In("samp_launch.txt")) && File.ReadAllText(gta.In("samp_launch.txt")).Contains("started_at="), "samp_launch.txt");
+        });
+        Assert.True(File.Exists(gta.In("ELVOROVehicleRuntimeMap.json")));
     }
 
     [Fact]

@@ -98,6 +98,8 @@ public class MainWindowTests : StubTest
                 await ui.Invoke("LoadPlayersAsync");
                 var names = ui.Get<FlowLayoutPanel>("_playersList").Controls.Cast<Control>().Select(card => card.Controls[0].Text);
                 Assert.Equal(mode.Value.OrderBy(n => n), names.OrderBy(n => n));
+                // Friends may be offline, so their count does not say online.
+                Assert.Equal(mode.Key == "friends" ? "2 friend(s)" : mode.Value.Length + " player(s) online", ui.Get<Label>("_playersSubtitle").Text);
             }
         });
     }

@@ -113,6 +113,9 @@ public sealed class Ui
     /// <summary>Button texts to click in a dialog, first match wins; a dialog without one is closed.</summary>
     public string[] Answers { get; set; } = { "OK" };
 
+    /// <summary>Text typed into a dialog's empty text boxes before its button is clicked.</summary>
+    public string Typed { get; set; }
+
     /// <summary>
     /// One STA thread runs a message loop for the whole test run (Mono's WinForms does not take
     /// to a second UI thread); each test's body is posted to it.
@@ -185,6 +188,8 @@ public sealed class Ui
             if (f == Main || !f.Visible) continue;
             if (!_seen.Add(f)) { f.Close(); continue; } // clicking did not close it
             Dialogs.Add(Describe(f));
+            foreach (TextBox box in Controls(f).OfType<TextBox>().Where(t => Typed != null && t.Text == ""))
+                box.Text = Typed;
             Button button = Answers.Select(a => Controls(f).OfType<Button>().FirstOrDefault(b => b.Text == a)).FirstOrDefault(b => b != null);
             if (button != null) button.PerformClick();
             else f.Close();
@@ -248,6 +253,13 @@ public sealed class Ui
     public async Task LoginAdminAndOpenPanel()
     {
         await Login("Admin_Test", "admin123");
-        await Invoke("ShowAdminPage");
+        await OpenAdminPanel();
+    }
+
+    /// <summary>Clicks the Admin nav and waits for its About page.</summary>
+    public async Task OpenAdminPanel()
+    {
+        Get<Button>("_navAdmin").PerformClick();
+        await UntilText(() => Get<Panel>("_adminTabBody"), "Server moderation overview");
     }
 }
