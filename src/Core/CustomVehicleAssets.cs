@@ -375,11 +375,6 @@ namespace SAMPLauncher.Core
 
                     if (!Directory.Exists(installPath) && Directory.Exists(legacyInstallPath))
                         Directory.Move(legacyInstallPath, installPath);
-
-                    // The disabled ASI is renamed back before the bundled copy is installed, so
-                    // no stale ".disabled" copy is left beside the fresh one.
-                    SetAsiEnabledState(gamePath, true);
-                    TryInstallClientFiles(gamePath);
                 }
                 else
                 {
@@ -405,6 +400,10 @@ namespace SAMPLauncher.Core
                 // The ASI is renamed and the setting saved even when no model folder existed, so
                 // the toggle still takes effect with the ASI alone.
                 SetAsiEnabledState(gamePath, enabled);
+                // The bundled copy is installed only after the disabled ASI was renamed back, so
+                // no stale ".disabled" copy is left beside the fresh one.
+                if (enabled)
+                    TryInstallClientFiles(gamePath);
                 SaveEnabledSetting(gamePath, enabled);
 
                 // The status is read fresh after the changes, and only its message is replaced by
