@@ -299,11 +299,12 @@ namespace SAMPLauncher
             _adminTabBody.Controls.AddRange(new Control[] { back, panel });
 
             // This is a local function so that the row buttons and the search box can all rerun
-            // the same query. Each run clears the list first, so results are never appended twice.
+            // the same query. Each run clears the list once its answer is in, so results are never
+            // appended twice, even when runs overlap.
             async Task load()
             {
-                list.Controls.Clear();
                 var result = await ServerAuth.GetFlaggedPlayersAsync(_currentPlayer ?? "", _sessionKey ?? "", searchBox.Text.Trim());
+                ClearAndDispose(list);
                 if (!result.Success)
                 {
                     list.Controls.Add(new Label { Text = result.Message ?? "Unable to load flags.", ForeColor = Color.FromArgb(255, 95, 95), AutoSize = true });

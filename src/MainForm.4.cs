@@ -113,8 +113,7 @@ namespace SAMPLauncher
             };
 
             // Screenshots sent to Discord are never fetched for a preview; they only get a text
-            // badge. This comparison ignores case, but the colour and button-text checks below
-            // compare the destination exactly.
+            // badge. This comparison ignores case, as do the colour and button-text checks below.
             if (!string.Equals(x.Destination, "discord", StringComparison.OrdinalIgnoreCase))
             {
                 Image img = TryLoadPreviewImage(x.OpenUrl);
@@ -161,7 +160,7 @@ namespace SAMPLauncher
             row.Controls.Add(new Label
             {
                 Text = dest,
-                ForeColor = x.Destination == "discord" ? Color.FromArgb(120, 150, 255) : Color.LimeGreen,
+                ForeColor = dest == "DISCORD" ? Color.FromArgb(120, 150, 255) : Color.LimeGreen,
                 Font = new Font("Segoe UI", 8.3F, FontStyle.Bold),
                 Location = new Point(100, 8),
                 Size = new Size(75, 18)
@@ -187,7 +186,7 @@ namespace SAMPLauncher
                 AutoEllipsis = true
             });
 
-            Button view = BlueButton(x.Destination == "discord" ? "Open" : "View", new Point(470, 23), new Size(70, 28));
+            Button view = BlueButton(dest == "DISCORD" ? "Open" : "View", new Point(470, 23), new Size(70, 28));
             view.Click += (s, e) =>
             {
                 ViewScreenshot(x);
@@ -671,7 +670,7 @@ namespace SAMPLauncher
                 else
                     filtered = filtered.OrderByDescending(x => x.CreatedAt);
 
-                listPanel.Controls.Clear();
+                ClearAndDispose(listPanel);
                 listPanel.Controls.Add(ReferenceTableHeader());
 
                 Func<Task> afterDeleteReload = async () =>

@@ -581,7 +581,7 @@ public partial class MainForm : Form
     /// </summary>
     private async Task<bool> ShowConfirmDialogAsync(string message, string title, string actionText)
     {
-        Form dialog = new Form
+        using Form dialog = new Form
         {
             Text = title,
             StartPosition = FormStartPosition.CenterScreen,

@@ -159,15 +159,16 @@ namespace SAMPLauncher
             _adminTabBody.Controls.AddRange(new Control[] { back, card });
 
             // LoadBans captures this tab's search box and list. Search, Refresh, Enter and a
-            // successful unban all reload through it, and each load starts from an emptied list.
+            // successful unban all reload through it, and each load empties the list once its
+            // answer is in, so loads that overlap never add their rows twice.
             async Task LoadBans()
             {
-                list.Controls.Clear();
-
                 var result = await ServerAuth.GetBannedPlayersAsync(
                     _currentPlayer ?? "",
                     _sessionKey ?? "",
                     search.Text.Trim());
+
+                ClearAndDispose(list);
 
                 // On failure the list shows only the server's message, or a default text, and no
                 // rows.

@@ -426,6 +426,9 @@ namespace SAMPLauncher.Core
         public static async Task<CustomVehicleLocalStatus> DownloadOrUpdateAsync(
             bool preserveEnabledState = false)
         {
+            // The fresh active folder that a sync of a disabled mod fills; a failed sync removes it
+            // again, so enabling later still moves the disabled models back.
+            string? syncFolder = null;
             try
             {
                 string gamePath = SAMP.GetGamePath() ?? "";
@@ -456,6 +459,8 @@ namespace SAMPLauncher.Core
                 // GetInstallPath resolves the game path again; an empty result here would make
                 // CreateDirectory throw, which lands in the catch below as a download failure.
                 string installPath = GetInstallPath();
+                if (preserveEnabledState && !wasEnabled && !Directory.Exists(installPath))
+                    syncFolder = installPath;
                 Directory.CreateDirectory(installPath);
 
                 string manifestUrl = LauncherEnvironment.ApiUrl("custom_vehicle_assets.php");
@@ -464,12 +469,14 @@ namespace SAMPLauncher.Core
 
                 if (manifest is null || !manifest.Success)
                 {
+                    if (syncFolder != null)
+                        Directory.Delete(syncFolder, recursive: true);
                     return new CustomVehicleLocalStatus
                     {
                         Success = false,
                         Message = manifest?.Message ?? "Custom vehicle manifest could not be loaded.",
                         ServerUsesCustomVehicles = true,
-                        Enabled = true,
+                        Enabled = !preserveEnabledState || wasEnabled,
                         InstallPath = installPath,
                         GamePath = gamePath
                     };
@@ -561,6 +568,8 @@ namespace SAMPLauncher.Core
             }
             catch (Exception ex)
             {
+                if (syncFolder != null && Directory.Exists(syncFolder))
+                    Directory.Delete(syncFolder, recursive: true);
                 // On failure the reported status still reflects what is on disk, with Success
                 // forced false and the exception text added.
                 var status = GetStatus();
@@ -571,8 +580,8 @@ namespace SAMPLauncher.Core
         }
 
         /// <summary>
-        /// Returns true for any non-empty status, which includes the "NOT updated" messages; only a
-        /// missing game path gives false.
+        /// Returns true only when the runtime map was written; a missing game path or a "NOT
+        /// updated" status gives false.
         /// </summary>
         public static async Task<bool> RefreshRuntimeMapAsync()
         {
@@ -587,13 +596,13 @@ namespace SAMPLauncher.Core
 
             CleanupRootArtifacts(gamePath);
 
-            return !string.IsNullOrWhiteSpace(status);
+            return status == " Runtime map updated.";
         }
 
         /// <summary>
         /// Returns a message suffix that starts with a space so callers can append it straight to
         /// their status text; empty means the game path was missing. Every other outcome, including
-        /// failure, returns text, so callers that test for non-empty treat failures as success.
+        /// failure, returns text.
         /// </summary>
         private static async Task<string> TryDownloadRuntimeMapAsync(string gamePath, string installPath)
         {
@@ -1102,8 +1111,8 @@ namespace SAMPLauncher.Core
 
         /// <summary>
         /// Maps a manifest path to a path under the install folder: both slash kinds become the
-        /// local separator, leading separators are stripped, and any ".." anywhere returns empty so
-        /// the caller skips the entry.
+        /// local separator, leading separators are stripped, and any ".." anywhere or a path still
+        /// rooted (a drive letter) returns empty so the caller skips the entry.
         /// </summary>
         private static string NormalizeRelativePath(string value)
         {
@@ -1115,7 +1124,7 @@ namespace SAMPLauncher.Core
                 value = value.Substring(1);
 
             // This also rejects harmless names that merely contain two dots, such as "a..b.txt".
-            if (value.Contains(".."))
+            if (value.Contains("..") || Path.IsPathRooted(value))
                 return "";
 
             string oldPrefixA = LegacyFolderName + Path.DirectorySeparatorChar;

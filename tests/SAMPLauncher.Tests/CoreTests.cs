@@ -144,8 +144,14 @@ public class CustomVehicleTests : StubTest
         Assert.True(Directory.Exists(vehicles + ".disabled"));
         Assert.False(CustomVehicleAssets.GetQuickLocalStatus().Enabled);
 
+        // A sync that fails while disabled leaves no active folder that would keep the disabled models out.
+        PointAt(ClosedApiUrl(), Server.BaseUrl);
+        Assert.False((await CustomVehicleAssets.SyncAsync()).Success);
+        Assert.False(Directory.Exists(vehicles));
+        PointAt(Server.ApiBaseUrl, Server.BaseUrl);
+
         CustomVehicleAssets.ApplyEnabledState(true);
-        Assert.True(Directory.Exists(vehicles));
+        Assert.NotEmpty(Directory.GetFiles(vehicles, "*.dff"));
         Assert.False(Directory.Exists(vehicles + ".disabled"));
         Assert.Equal("Custom Vehicles are enabled and ready.", CustomVehicleAssets.GetQuickLocalStatus().Message);
         Assert.Equal(new[] { "elvoro.asi" }, Directory.GetFiles(gta.Path, "elvoro.asi*").Select(Path.GetFileName));
