@@ -28,6 +28,7 @@ namespace SAMPLauncher.Core
         private const string RuntimeMapFileName = "ELVOROVehicleRuntimeMap.json";
         private const string LanmerioConfigFolderName = "lanmerio";
         private const string LogsFolderName = "elvoro_logs";
+        private const string RuntimeMapUpdatedStatus = " Runtime map updated.";
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(45) };
 
         private static readonly string[] RootDebugArtifacts = new[]
@@ -596,7 +597,7 @@ namespace SAMPLauncher.Core
 
             CleanupRootArtifacts(gamePath);
 
-            return status == " Runtime map updated.";
+            return status == RuntimeMapUpdatedStatus;
         }
 
         /// <summary>
@@ -698,7 +699,7 @@ namespace SAMPLauncher.Core
                 // Runs cleanup again because normalising may have written new debug output.
                 CleanupRootArtifacts(gamePath);
 
-                return " Runtime map updated.";
+                return RuntimeMapUpdatedStatus;
             }
             catch (Exception ex)
             {
