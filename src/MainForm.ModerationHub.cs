@@ -19,7 +19,7 @@ public partial class MainForm : Form
     /// </summary>
     private async Task LoadAdminLogsAsync(FlowLayoutPanel list)
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         // The loading label is a placeholder; it is cleared again after the request finishes,
         // whether it succeeds or fails.
         list.Controls.Clear();
@@ -144,7 +144,7 @@ public partial class MainForm : Form
     /// </summary>
     private async Task ShowBanPageAsync()
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         body.Controls.Clear();
         activeNavButton = null; // no nav button will show as active
 
@@ -259,7 +259,7 @@ public partial class MainForm : Form
     /// </summary>
     private async Task ShowUnbanPageAsync()
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         body.Controls.Clear();
         activeNavButton = null;
 
@@ -279,7 +279,7 @@ public partial class MainForm : Form
             BackColor = Color.FromArgb(34, 36, 39),
             ForeColor = Color.White
         };
-        Control backIconHost = DrawxPArrowLeft(btnBack.Text, Color.White);
+        Control backIconHost = BackArrowLabel(btnBack.Text, Color.White);
         if (backIconHost != null)
         {
             // Centres the icon in the button, then lifts it 4 px above true centre.
@@ -288,7 +288,7 @@ public partial class MainForm : Form
             backIconHost.Location = new Point(left, top);
             btnBack.Controls.Add(backIconHost);
         }
-        btnBack.Click += (_, _) => ShowLongPage();
+        btnBack.Click += (_, _) => ShowModerationHub();
 
         ActionButton btnRecentUnbans = new ActionButton
         {
@@ -378,11 +378,11 @@ public partial class MainForm : Form
         }
     }
 
-    // ==================== ADMIN HUB ====================
+    // ==================== MODERATION HUB ====================
 
-    private void ShowLongPage()
+    private void ShowModerationHub()
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         body.Controls.Clear();
         activeNavButton = null;
 
@@ -409,25 +409,25 @@ public partial class MainForm : Form
             BackColor = body.BackColor
         };
 
-        Button tile1 = LargeActionCard("...", "Banned Players", new Point(23, 322));
-        Button tile2 = LargeActionCard("...", "Recent Unbans", new Point(325, 322));
-        Button tile3 = LargeActionCard("...", "Admin Logs", new Point(23, 432));
-        Button tile4 = LargeActionCard("...", "Current Player Actions", new Point(325, 432));
-        Button tile5 = LargeActionCard("...", "Blacklist", new Point(23, 542));
-        Button tile6 = LargeActionCard("...", "Reports", new Point(325, 542));
+        Button bannedPlayersTile = LargeActionCard("...", "Banned Players", new Point(23, 322));
+        Button recentUnbansTile = LargeActionCard("...", "Recent Unbans", new Point(325, 322));
+        Button adminLogsTile = LargeActionCard("...", "Admin Logs", new Point(23, 432));
+        Button playerActionsTile = LargeActionCard("...", "Current Player Actions", new Point(325, 432));
+        Button blacklistTile = LargeActionCard("...", "Blacklist", new Point(23, 542));
+        Button reportsTile = LargeActionCard("...", "Reports", new Point(325, 542));
 
-        body.Controls.AddRange(new Control[] { heading, subtitle, tile1, tile2, tile3, tile4, tile5, tile6 });
+        body.Controls.AddRange(new Control[] { heading, subtitle, bannedPlayersTile, recentUnbansTile, adminLogsTile, playerActionsTile, blacklistTile, reportsTile });
 
-        tile1.Click += (_, _) => ShowBanPage();
-        tile2.Click += (_, _) => ShowUnbanPage();
-        tile3.Click += async (_, _) => await LoadAdminLogsPageAsync();
-        tile4.Click += async (_, _) =>
+        bannedPlayersTile.Click += (_, _) => ShowBanPage();
+        recentUnbansTile.Click += (_, _) => ShowUnbanPage();
+        adminLogsTile.Click += async (_, _) => await LoadAdminLogsPageAsync();
+        playerActionsTile.Click += async (_, _) =>
         {
             await LoadAdminActionTargetsAsync();
         };
         // These two tiles only log an action and open no page.
-        tile5.Click += (_, _) => LogAction("Blacklist (placeholder)");
-        tile6.Click += (_, _) => LogAction("Reports (placeholder)");
+        blacklistTile.Click += (_, _) => LogAction("Blacklist (placeholder)");
+        reportsTile.Click += (_, _) => LogAction("Reports (placeholder)");
     }
 
     /// <summary>
@@ -436,7 +436,7 @@ public partial class MainForm : Form
     /// </summary>
     private void ShowBannedPlayerDetailPage()
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         body.Controls.Clear();
         activeNavButton = null;
 
@@ -629,7 +629,7 @@ public partial class MainForm : Form
         // Guards against a click that arrives after the form or the body panel has been disposed.
         if (body.IsDisposed || this.IsDisposed) return;
 
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         body.Controls.Clear();
 
         FlowLayoutPanel list = new FlowLayoutPanel
@@ -649,7 +649,7 @@ public partial class MainForm : Form
             BackColor = Color.FromArgb(34, 36, 39)
         };
         var backBtn = BlueButton("Back", new Point(10, 4), new Size(70, 32));
-        backBtn.Click += (_, _) => ShowLongPage();
+        backBtn.Click += (_, _) => ShowModerationHub();
 
         var filterCombo = new ComboBox
         {
@@ -706,7 +706,7 @@ public partial class MainForm : Form
     
     private async Task LoadAdminActionTargetsAsync()
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         // This call also clears the body, so it must run before anything is added to it.
         SetAdminTabActive(tabOverview);
         body.Controls.Clear();
@@ -722,11 +722,11 @@ public partial class MainForm : Form
         };
 
         // The online players are the targets; choosing one loads its detail here.
-        AddAdminPanelTopback(ShowLongPage, "Current Player Actions");
+        AddAdminPanelTopback(ShowModerationHub, "Current Player Actions");
         Panel player = new Panel { Location = new Point(23, 48), Size = new Size(593, 32), Visible = false };
         Label playerTitle = Lbl("", new Point(0, 6), new Size(440, 22), 10f, FontStyle.Bold);
-        Button switch_ = BlueButton("< Search Again", new Point(463, 0), new Size(130, 30));
-        player.Controls.AddRange(new Control[] { playerTitle, switch_ });
+        Button searchAgain = BlueButton("< Search Again", new Point(463, 0), new Size(130, 30));
+        player.Controls.AddRange(new Control[] { playerTitle, searchAgain });
         body.Controls.AddRange(new Control[] { player, list });
 
         if (_lastOnlinePlayers.Count == 0)
@@ -739,14 +739,14 @@ public partial class MainForm : Form
             foreach (PlayerSearchItem p in _lastOnlinePlayers)
             {
                 Button target = BlueButton($"{p.PlayerName}  •  ID {p.Id}", Point.Empty, new Size(565, 34));
-                target.Click += async (_, _) => await LoadPlayerDetailAsync(p.PlayerName, list, player, playerTitle, switch_);
+                target.Click += async (_, _) => await LoadPlayerDetailAsync(p.PlayerName, list, player, playerTitle, searchAgain);
                 list.Controls.Add(target);
             }
             if (list.Controls.Count == 0)
                 list.Controls.Add(NoticeLabel("No online players."));
         }
 
-        switch_.Click += (_, _) => ShowTargets();
+        searchAgain.Click += (_, _) => ShowTargets();
         ShowTargets();
     }
 }

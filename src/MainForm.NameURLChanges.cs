@@ -16,7 +16,7 @@ public partial class MainForm : Form
     /// Results are shared through _cachedChanges for five minutes, and the cache is not tied to the
     /// search text. Within that window, any search shows the last stored list without a request.
     /// </summary>
-    private async Task LoadAppsessNamecURLChangesAsync(
+    private async Task LoadNameURLChangesAsync(
         FlowLayoutPanel results,
         string search)
     {
@@ -130,11 +130,11 @@ public partial class MainForm : Form
     
     private async Task ShowNameURLChangesPageAsync()
     {
-        ResetAdminBottomActions();
+        ResetAdminBodyScroll();
         body.Controls.Clear();
         activeNavButton = null; // no nav button will show as active
         
-        AddAdminPanelTopback(ShowLongPage, "Name & URL Changes");
+        AddAdminPanelTopback(ShowModerationHub, "Name & URL Changes");
 
         int y = 56;
         TextBox search = AddInput("Player / name / URL", "", ref y);
@@ -147,12 +147,12 @@ public partial class MainForm : Form
         async Task Search()
         {
             _cacheTime = DateTime.MinValue;
-            await LoadAppsessNamecURLChangesAsync(results, search.Text);
+            await LoadNameURLChangesAsync(results, search.Text);
             if (search.Text.Trim() != "") _cacheTime = DateTime.MinValue;
         }
         find.Click += async (_, _) => await Search();
         search.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await Search(); } };
 
-        await LoadAppsessNamecURLChangesAsync(results, "");
+        await LoadNameURLChangesAsync(results, "");
     }
 }

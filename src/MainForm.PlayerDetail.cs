@@ -17,7 +17,7 @@ public partial class MainForm : Form
         FlowLayoutPanel results,
         Panel player,
         Label playerTitle,
-        Button switch_)
+        Button searchAgain)
     {
         // The loading notice is replaced after the await by either an error or the detail rows.
         results.Controls.Clear();
@@ -79,7 +79,7 @@ public partial class MainForm : Form
         // list shows the error.
         player.Visible = true;
         playerTitle.Text = $"{detail.PlayerName}  •  ID {detail.Id}";
-        switch_.Text = "< Search Again";
+        searchAgain.Text = "< Search Again";
     }
 
 }

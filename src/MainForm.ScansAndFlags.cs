@@ -383,7 +383,7 @@ namespace SAMPLauncher
             panel.Controls.Add(AdminNavRow("▣  Evidence", "Screenshots / scans", y, async () => { await ShowEvidenceCenterAsync("screenshots"); })); y += 43;
             panel.Controls.Add(AdminNavRow("▤  Reference Files", "Trusted hashes", y, async () => { await ShowReferenceFilesTabAsync(); })); y += 43;
             panel.Controls.Add(_adminTabLogs = AdminNavRow("☰  Admin Logs", "Audit trail", y, async () => { await ShowAdminLogsTabAsync(); })); y += 43;
-            panel.Controls.Add(AdminNavRow("▦  Moderation Hub", "Bans / player actions", y, () => { ShowLongPage(); })); y += 43;
+            panel.Controls.Add(AdminNavRow("▦  Moderation Hub", "Bans / player actions", y, () => { ShowModerationHub(); })); y += 43;
             panel.Controls.Add(AdminNavRow("✎  Name && URL Changes", "Launcher changes", y, async () => { await ShowNameURLChangesPageAsync(); }));
             return panel;
         }

@@ -1128,18 +1128,18 @@ namespace SAMPLauncher.Core
             if (value.Contains("..") || Path.IsPathRooted(value))
                 return "";
 
-            string oldPrefixA = LegacyFolderName + Path.DirectorySeparatorChar;
-            string newPrefixA = FolderName + Path.DirectorySeparatorChar;
+            string legacyPrefix = LegacyFolderName + Path.DirectorySeparatorChar;
+            string folderPrefix = FolderName + Path.DirectorySeparatorChar;
 
             // One leading "vehicles\" prefix and then one legacy-folder prefix are removed, so
             // "vehicles/car.dff" and "ELVORO_CustomVehicles/car.dff" both land at "car.dff"
             // inside the install folder. The order means "vehicles\ELVORO_CustomVehicles\x" is
             // reduced to "x" too.
-            if (value.StartsWith(newPrefixA, StringComparison.OrdinalIgnoreCase))
-                value = value.Substring(newPrefixA.Length);
+            if (value.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
+                value = value.Substring(folderPrefix.Length);
 
-            if (value.StartsWith(oldPrefixA, StringComparison.OrdinalIgnoreCase))
-                value = value.Substring(oldPrefixA.Length);
+            if (value.StartsWith(legacyPrefix, StringComparison.OrdinalIgnoreCase))
+                value = value.Substring(legacyPrefix.Length);
 
             return value;
         }

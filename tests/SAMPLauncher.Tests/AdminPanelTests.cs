@@ -262,7 +262,7 @@ public class AdminPanelTests : StubTest
             await ui.LoginAdminAndOpenPanel();
             Panel body = ui.Get<Panel>("_adminTabBody");
             Button Find(string text) => Ui.Controls(body).OfType<Button>().SingleOrDefault(b => b.Text.EndsWith(text));
-            await ui.Invoke("ShowLongPage");
+            await ui.Invoke("ShowModerationHub");
             foreach (string tile in new[] { "Recent Unbans", "Admin Logs", "Current Player Actions" })
             {
                 Find(tile).PerformClick();
