@@ -83,9 +83,9 @@ namespace SAMPLauncher
             _playersTitle = new Label { Text = "Online Players", ForeColor = Color.White, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), AutoSize = true, Location = new Point(0, 0) };
             _playersSubtitle = new Label { Text = "Loading online players...", ForeColor = TextSub, AutoSize = true, Location = new Point(0, 23) };
 
-            _tabAll = TabButton("All players", new Point(0, 50), mode == "all");
-            _tabAdmins = TabButton("Admins", new Point(98, 50), mode == "admins");
-            _tabFriends = TabButton("Friends", new Point(190, 50), mode == "friends");
+            _tabAll = SmallTabButton("All players", new Point(0, 50), mode == "all");
+            _tabAdmins = SmallTabButton("Admins", new Point(98, 50), mode == "admins");
+            _tabFriends = SmallTabButton("Friends", new Point(190, 50), mode == "friends");
             _tabAll.Click += async (s, e) => { ShowPlayersPage("all"); await LoadPlayersAsync(); };
             _tabAdmins.Click += async (s, e) => { ShowPlayersPage("admins"); await LoadPlayersAsync(); };
             _tabFriends.Click += async (s, e) => { ShowPlayersPage("friends"); await LoadPlayersAsync(); };

@@ -412,11 +412,11 @@ namespace SAMPLauncher
 
                     // The reference name defaults to the selected file's name. Cancelling or
                     // leaving the name blank stops the upload before anything is hashed or sent.
-                    string name = ShowInputDialog("Reference File", "Reference Name", Path.GetFileName(ofd.FileName));
+                    string name = PromptText("Reference File", "Reference Name", Path.GetFileName(ofd.FileName));
                     if (string.IsNullOrWhiteSpace(name))
                         return;
 
-                    string notes = ShowInputDialog("Reference File", "Notes (optional)", "");
+                    string notes = PromptText("Reference File", "Notes (optional)", "");
                     // The hash and size are taken from the local file. Only these and the names
                     // are sent, never the file contents.
                     string sha = ScanFeatures.Sha256File(ofd.FileName);
