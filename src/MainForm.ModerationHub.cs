@@ -86,8 +86,7 @@ public partial class MainForm : Form
         list.Controls.Clear();
         list.Controls.Add(new Label { Text = "Loading banned players...", ForeColor = TextSub, AutoSize = true });
 
-        var search_term = search.Text.Trim();
-        var result = await ServerAuth.GetBannedPlayersAsync(_currentPlayer ?? "", _sessionKey ?? "", search_term);
+        var result = await ServerAuth.GetBannedPlayersAsync(_currentPlayer ?? "", _sessionKey ?? "", search.Text.Trim());
         list.Controls.Clear();
         if (!result.Success)
         {
